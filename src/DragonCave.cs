@@ -353,7 +353,7 @@ namespace CaveExplorer.persistence.dragoncave {
                 egg.dragonName = eggsdata.getStringValue(sectionName, "Name", String.Empty);
                 egg.imageMd5 = sectionName;
                 egg.eggDescription = eggsdata.getStringValue(sectionName, "Description", String.Empty);
-                egg.eggFilename = eggsdata.getStringValue(sectionName, "fromFile", String.Empty);
+                egg.eggFilename = eggsdata.getStringValue(sectionName, "FromFile", String.Empty);
                 // Missing keys default to InAbandoned and InCave true, and IsHatchling false.
                 egg.inAbandoned = eggsdata.getBoolValue(egg.imageMd5, "InAbandoned", true);
                 egg.inCave = eggsdata.getBoolValue(egg.imageMd5, "InCave", true);
@@ -375,6 +375,8 @@ namespace CaveExplorer.persistence.dragoncave {
                         for (int i = 0; i < egg.habitats.Length; i++) {
                             egg.habitats[i] = egg.habitats[i].Trim();
                         }
+                        //Entries of whitespace alone are now empty: drop them too
+                        egg.habitats = Array.FindAll(egg.habitats, h => h.Length > 0);
                     }
                 }
 
