@@ -19,7 +19,7 @@ namespace CaveExplorer.tests {
             cave = new DragonCave("http://127.0.0.1:1/");
         }
 
-        public static void cleanProgramFolder() {
+        internal static void cleanProgramFolder() {
             File.Delete(folder + "login.ini");
             File.Delete(folder + "eggsinfo.ini");
             if (Directory.Exists(folder + DragonCave.EGGSFOLDER)) {
