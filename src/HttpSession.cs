@@ -72,12 +72,13 @@ namespace CaveExplorer.persistence.httpcommunication {
                     }
                 }
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
-                    MemoryStream data = new MemoryStream();
-                    response.GetResponseStream().CopyTo(data);
+                    MemoryStream stream = new MemoryStream();
+                    response.GetResponseStream().CopyTo(stream);
+                    byte[] data = stream.ToArray();
                     responseUrl = response.ResponseUri.ToString();
-                    responseText = encoding.GetString(data.ToArray());
+                    responseText = encoding.GetString(data);
                     errorStatus = false;
-                    return data.ToArray();
+                    return data;
                 }
             } catch (WebException) {
                 return null;
