@@ -50,8 +50,8 @@ namespace CaveExplorer.tests {
 
         [Fact]
         public void catalogueRules() {
-            Directory.CreateDirectory(folder + "eggs");
-            File.WriteAllBytes(folder + "eggs" + Path.DirectorySeparatorChar + "old.gif", new byte[] { 1, 2, 3 });
+            Directory.CreateDirectory(folder + DragonCave.EGGSFOLDER);
+            File.WriteAllBytes(folder + DragonCave.EGGSFOLDER + Path.DirectorySeparatorChar + "old.gif", new byte[] { 1, 2, 3 });
             File.WriteAllText(folder + "eggsinfo.ini", "[plain]\n[young]\nIsHatchling=True\nInCave=True\nDescription=Small\nHabitat=forest\n"
                 + "[spaced]\nHabitat= Forest, ,Alpine\n[old.gif]\nName=Old\n");
             List<DragonEgg> eggs = cave.getEggsFromIni();

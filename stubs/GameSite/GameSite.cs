@@ -13,6 +13,7 @@ using System.Web;
 
 public class GameSite {
     private const String ACCOUNTLINK = "<html><body><a href=\"/account\">Account</a></body></html>";
+    private const String LOGINLINK = "<html><body><a href=\"/login\">Login</a></body></html>";
 
     //Challenge id to word: only a test that hosts the stand-in reads it, as a person reads the picture
     public readonly Dictionary<String, String> words = new Dictionary<String, String>();
@@ -123,9 +124,9 @@ public class GameSite {
                 + "<input type=\"submit\" name=\"submit\" value=\"Login!\"></form></body></html>";
         } else if (uri.AbsolutePath == "/logout") {
             sessions.Remove(sid);
-            page = "<html><body>Logged out. <a href=\"/login\">Login</a></body></html>";
+            page = LOGINLINK;
         } else {
-            page = sessions.Contains(sid) ? ACCOUNTLINK : "<html><body><a href=\"/login\">Login</a></body></html>";
+            page = sessions.Contains(sid) ? ACCOUNTLINK : LOGINLINK;
         }
 
         StringBuilder head = new StringBuilder();
