@@ -319,7 +319,8 @@ namespace CaveExplorer.persistence.dragoncave {
             }
 
             MemoryStream ms = new MemoryStream(data);
-            Image finalImage = Image.FromStream(ms);
+            // A copy, as an image read from a stream needs that stream open for its whole life.
+            Image finalImage = new Bitmap(Image.FromStream(ms));
             ms.Close();
 
             return finalImage;
