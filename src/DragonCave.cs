@@ -320,7 +320,10 @@ namespace CaveExplorer.persistence.dragoncave {
 
             MemoryStream ms = new MemoryStream(data);
             // A copy, as an image read from a stream needs that stream open for its whole life.
-            Image finalImage = new Bitmap(Image.FromStream(ms));
+            Image finalImage;
+            using (Image streamImage = Image.FromStream(ms)) {
+                finalImage = new Bitmap(streamImage);
+            }
             ms.Close();
 
             return finalImage;
