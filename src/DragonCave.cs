@@ -96,7 +96,6 @@ namespace CaveExplorer.persistence.dragoncave {
             httpSession.sendPOSTrequestFromForm();
 
             string pageContent = httpSession.getResponseFromServer();
-            string responseURL = httpSession.getResponseUrl();
             // testLogin also sets loggedIn, so the return below reflects this response.
             if (testLogin(pageContent)) {
                 loginName = username;
@@ -252,7 +251,6 @@ namespace CaveExplorer.persistence.dragoncave {
             httpSession.sendPOSTrequestFromForm();
 
             string pageContent = httpSession.getResponseFromServer();
-            string responseURL = httpSession.getResponseUrl();
 
             SingleNodeScanner nodeScanner = new SingleNodeScanner("textarea");
             // The result is the text of the first textarea on the answer page, or null if there is

@@ -20,7 +20,6 @@ namespace CaveExplorer.persistence.httpcommunication {
         private String requestUrl;
         private String refererUrl;
         private String responseText = String.Empty;
-        private String responseUrl;
         private bool errorStatus = false;
 
         public HttpSession(Encoding encoding, String userAgent) {
@@ -75,7 +74,6 @@ namespace CaveExplorer.persistence.httpcommunication {
                     MemoryStream stream = new MemoryStream();
                     response.GetResponseStream().CopyTo(stream);
                     byte[] data = stream.ToArray();
-                    responseUrl = response.ResponseUri.ToString();
                     responseText = encoding.GetString(data);
                     errorStatus = false;
                     return data;
@@ -87,10 +85,6 @@ namespace CaveExplorer.persistence.httpcommunication {
 
         public String getResponseFromServer() {
             return responseText;
-        }
-
-        public String getResponseUrl() {
-            return responseUrl;
         }
 
         public bool getErrorStatus() {
