@@ -150,7 +150,7 @@ namespace CaveExplorer.persistence.dragoncave {
                 }
             }
 
-            String section2;
+            String cookieSection;
             // Only cookies the container would send to the base URL are saved, and expired ones
             // are skipped.
             foreach (Cookie cookie in cookieContainer.GetCookies(new Uri(url))) {
@@ -158,18 +158,18 @@ namespace CaveExplorer.persistence.dragoncave {
                     // Brackets in a cookie name are swapped for parentheses because settings
                     // section headers are themselves bracketed. The exact name is kept under
                     // "Name", and loadCookies reads that key rather than the section name.
-                    section2 = COOKIESECTION + cookie.Name.Replace('[', '(').Replace(']', ')');
+                    cookieSection = COOKIESECTION + cookie.Name.Replace('[', '(').Replace(']', ')');
 
-                    loginData.setStringValue(section2, "Name", cookie.Name);
-                    loginData.setStringValue(section2, "Value", cookie.Value);
-                    loginData.setStringValue(section2, "Path", cookie.Path);
-                    loginData.setStringValue(section2, "Domain", cookie.Domain);
+                    loginData.setStringValue(cookieSection, "Name", cookie.Name);
+                    loginData.setStringValue(cookieSection, "Value", cookie.Value);
+                    loginData.setStringValue(cookieSection, "Path", cookie.Path);
+                    loginData.setStringValue(cookieSection, "Domain", cookie.Domain);
                     // ToBinary keeps the DateTimeKind along with the ticks, and FromBinary in
                     // loadCookies reverses it.
-                    loginData.setStringValue(section2, "Expires", cookie.Expires.ToBinary().ToString());
-                    loginData.setStringValue(section2, "Port", cookie.Port);
-                    loginData.setBoolValue(section2, "Secure", cookie.Secure);
-                    loginData.setBoolValue(section2, "HttpOnly", cookie.HttpOnly);
+                    loginData.setStringValue(cookieSection, "Expires", cookie.Expires.ToBinary().ToString());
+                    loginData.setStringValue(cookieSection, "Port", cookie.Port);
+                    loginData.setBoolValue(cookieSection, "Secure", cookie.Secure);
+                    loginData.setBoolValue(cookieSection, "HttpOnly", cookie.HttpOnly);
                 }
             }
             loginData.writeIni();
@@ -190,16 +190,16 @@ namespace CaveExplorer.persistence.dragoncave {
                     bool isSecure = loginData.getBoolValue(section, "Secure", false);
                     bool isHttpOnly = loginData.getBoolValue(section, "HttpOnly", false);
 
-                    Cookie cOk = new Cookie(name, value, path, domain);
+                    Cookie cookie = new Cookie(name, value, path, domain);
                     // A missing Expires value becomes "0", which gives DateTime.MinValue, so the
                     // Cookie is treated as a session cookie. A non-numeric value makes Int64.Parse
                     // throw.
-                    cOk.Expires = DateTime.FromBinary(Int64.Parse(expireString));
-                    cOk.HttpOnly = isHttpOnly;
-                    cOk.Port = port;
-                    cOk.Secure = isSecure;
+                    cookie.Expires = DateTime.FromBinary(Int64.Parse(expireString));
+                    cookie.HttpOnly = isHttpOnly;
+                    cookie.Port = port;
+                    cookie.Secure = isSecure;
 
-                    cookieContainer.Add(uri, cOk);
+                    cookieContainer.Add(uri, cookie);
                 }
             }
             // The recheck only runs when the session reports no error. A failed recheck wipes the
@@ -485,9 +485,9 @@ namespace CaveExplorer.persistence.dragoncave {
             SingleNodeScanner nodeScanner = new SingleNodeScanner("a");
             nodeScanner.addNameValuePair("href", ACCOUNTPAGE);
             nodeScanner.doScan(SGMLReaderHelper.htmlToXmlDocument(pageContent).ChildNodes);
-            XmlNode imgNode = nodeScanner.getNode();
+            XmlNode accountLink = nodeScanner.getNode();
             // Sets the loggedIn field as a side effect, which doLogin and recheckLogin rely on.
-            loggedIn = (imgNode != null);
+            loggedIn = (accountLink != null);
             return loggedIn;
         }
 
