@@ -8,7 +8,7 @@ using CaveExplorer.persistence.dragoncave;
 using Xunit;
 
 namespace CaveExplorer.tests {
-    //The site jobs against the stand-in for the game site, hosted in the test's own process
+    //Captcha, login, saved cookies and logout against the stand-in for the game site, hosted in the test's own process
     public class SiteTests : IDisposable {
         private GameSite site = new GameSite(0, "alice", "secret");
         private String url;
